@@ -1,0 +1,70 @@
+using MahApps.Metro.Controls;
+using Microsoft.Practices.ServiceLocation;
+using Microsoft.Practices.Unity;
+using Prism.Events;
+using System;
+using System.Windows;
+using MelleVex.Shell.ViewModels;
+using MelleVex.Shell.Views;
+using MelleVex.Share.Events;
+using MelleVex.Share.Utilities;
+
+namespace MelleVex.Shell.Util
+{
+    public class ReconnectionManager
+    {
+        private static ReconnectionManager _instance;
+        private ReconnectionWindow win;
+        private ReconnectionWindowViewModel viewModel;
+
+        private ReconnectionManager()
+        {
+            Init();
+        }
+
+        /// <summary>
+        /// Init resolves the event aggregator here, on first use of this type, so the service
+        /// locator must already be set up by then.
+        /// </summary>
+        static ReconnectionManager() {
+            _instance = new ReconnectionManager();
+        }
+        public static ReconnectionManager GetInstaince()
+        {
+            return _instance;
+        }
+
+        private void Init()
+        {
+            viewModel = new ReconnectionWindowViewModel();
+            viewModel.ReconnectionOverEvent += DialogViewModel_ReconnectionOverEvent;
+            var eventep = ServiceLocator.Current.GetInstance<IEventAggregator>();
+            eventep.GetEvent<DeviceDisconnectedEvent>().Subscribe(OnDeviceDisconnected);
+        }
+
+        private void DialogViewModel_ReconnectionOverEvent(object sender, EventArgs e)
+        {
+            win.Close();
+        }
+
+        private void OnDeviceDisconnected(DisconnectEventArgs args)
+        {
+            // A closed WPF window cannot be shown again, so a new one is built whenever the last
+            // one has closed. The same view model is bound each time, so its device list carries
+            // over.
+            if (win == null || !win.IsLoaded)
+            {
+                win = new ReconnectionWindow();
+                win.Owner = Application.Current.MainWindow;
+                win.DataContext = viewModel;
+                win.Show();
+            }
+            viewModel.AddReconnectionDevice(args.DeviceSerialNumber);
+        }
+
+        public void ManualCancel(string sn)
+        {
+            viewModel.ManualCancel(sn);
+        }
+    }
+}
