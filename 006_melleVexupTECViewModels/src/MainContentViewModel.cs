@@ -1,7 +1,7 @@
 using Abt.Controls.SciChart;
 using Abt.Controls.SciChart.ChartModifiers;
 using Abt.Controls.SciChart.Model.DataSeries;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 using NLog;
 using Prism.Commands;

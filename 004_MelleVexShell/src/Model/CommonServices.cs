@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using System.Xml;
 using MelleVex.Share;
 using MelleVex.Share.Common;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Prism.Events;
 using System.Configuration;
 using System.IO;
@@ -15,7 +15,6 @@ using MelleVex.Share.Interfaces;
 using System.Runtime.Serialization;
 using MelleVex.Shell.Util;
 using System.Windows;
-using MelleVex.Shell.Util.TopMostMessageBox;
 
 namespace MelleVex.Shell.Model
 {

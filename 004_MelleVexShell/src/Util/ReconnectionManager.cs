@@ -1,13 +1,10 @@
-using MahApps.Metro.Controls;
-using Microsoft.Practices.ServiceLocation;
-using Microsoft.Practices.Unity;
+using CommonServiceLocator;
 using Prism.Events;
 using System;
 using System.Windows;
 using MelleVex.Shell.ViewModels;
 using MelleVex.Shell.Views;
 using MelleVex.Share.Events;
-using MelleVex.Share.Utilities;
 
 namespace MelleVex.Shell.Util
 {

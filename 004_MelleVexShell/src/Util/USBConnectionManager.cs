@@ -98,7 +98,7 @@ namespace MelleVex.Shell.Util
         private List<string> _plannedDisconnectDevices = new List<string>();
 
         private USBConnectionManager() {
-            _eventAggregator = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IEventAggregator>();
+            _eventAggregator = CommonServiceLocator.ServiceLocator.Current.GetInstance<IEventAggregator>();
             _commonServices = CommonServices.GetInstance();
         }
         static USBConnectionManager()

@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using Thorlabs.DFULib;
 using Thorlabs.PluginInterfaces;
 using MelleVex.Shell.Model;
 using MelleVex.Shell.Properties;
@@ -49,7 +48,7 @@ namespace MelleVex.Shell.ViewModels
         public ICommand SupportCommand { get; private set; }
         public ICommand HelpCommand { get; private set; }
 
-        private IEventAggregator _eventAggregator = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IEventAggregator>();
+        private IEventAggregator _eventAggregator = CommonServiceLocator.ServiceLocator.Current.GetInstance<IEventAggregator>();
         private ObservableCollection<DeviceDetail> _deviceDetails;
         private Dispatcher _currentDispatcher = Dispatcher.CurrentDispatcher;
 

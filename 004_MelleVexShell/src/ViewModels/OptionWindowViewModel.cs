@@ -5,7 +5,7 @@ using System.Linq;
 using MelleVex.Shell.Properties;
 using MelleVex.Share;
 using System.Reflection;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MelleVex.Share.Services;
 using MelleVex.Share.Localization;
 

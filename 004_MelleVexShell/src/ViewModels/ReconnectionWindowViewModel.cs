@@ -1,4 +1,3 @@
-using MahApps.Metro.Controls.Dialogs;
 using NLog;
 using Prism.Commands;
 using Prism.Events;
@@ -16,7 +15,7 @@ using System.Threading.Tasks;
 using MelleVex.Shell.Model;
 using MelleVex.Share.Interfaces;
 using MelleVex.Share.Services;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using MelleVex.Share.Events;
 
 namespace MelleVex.Shell.ViewModels {

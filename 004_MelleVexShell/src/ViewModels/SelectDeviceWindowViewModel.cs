@@ -1,4 +1,3 @@
-using MahApps.Metro.Controls.Dialogs;
 using Prism.Commands;
 using Prism.Mvvm;
 using System.Collections.Generic;

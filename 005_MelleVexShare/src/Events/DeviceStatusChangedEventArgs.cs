@@ -14,6 +14,20 @@ namespace MelleVex.Share.Events
 
             Disconnected,
             Reconnection,
+
+            OpenNetworkComplete,
+            OpenDeviceComplete,
+            SetTemperatureComplete,
+            Error,
+            CloseDeviceComplete,
+            CloseComplete,
+
+            Loaded,
+            Unloading,
+            Abnormal,
+            Resolved,
+            DevicePlugIn,
+            DevicePlugOut,
         };
 
         public DeviceStatusChangedEventArgs.Status DeviceStatus { get; set; }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
 using Prism.Mvvm;
-using Prism.Services.Dialogs;
 
 
 namespace MelleVex.Share.Services

@@ -1,5 +1,4 @@
 using System;
-using MelleVex.Share.Settings.Models;
 
 namespace MelleVex.Share.Services
 {
