@@ -133,7 +133,7 @@ namespace MelleVex.Shell.ViewModels
         public void UpdateAvailableFirmware(Dictionary<string,FirmwareInfo> firmwareInfos)
         {
             _firmwareInfos = firmwareInfos;
-            foreach (var info in firmwareInfos) {
+            foreach (var info in firmwareInfos.Where(i => !AvailableFirmware.OfType<OnlineFirmware>().Any(f => f.DeviceType == i.Key))) {
                 // Firmware not yet downloaded gets an empty DFUFile until DownloadFirmware fills
                 // it in.
                 AvailableFirmware.Add(new OnlineFirmware(info.Key) { DFUFile = info.Value.IsDownloaded ? info.Value.FileName : string.Empty });

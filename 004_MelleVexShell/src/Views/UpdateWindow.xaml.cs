@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace MelleVex.Shell.Views
+{
+    public partial class UpdateWindow : Window
+    {
+        public UpdateWindow() => InitializeComponent();
+    }
+}
