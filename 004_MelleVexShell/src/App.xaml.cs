@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Interop;
 using CommonServiceLocator;
+using melleVex.upTEC;
+using melleVex.upTEC.Localization;
 using MelleVex.Share;
 using MelleVex.Share.Common;
 using MelleVex.Share.Localization;
@@ -30,6 +32,7 @@ namespace MelleVex.Shell
         /// </summary>
         private static readonly (Type Entry, Func<ILocalizationService> Localization)[] Plugins =
         {
+            (typeof(UpTecPluginEntry), UpTecLocalizationService.GetInstance),
         };
 
         protected override void OnStartup(StartupEventArgs e)

@@ -881,7 +881,7 @@ namespace melleVex.upTEC.ViewModels
 
             temperatureUnitService.TemperatureUnitChangedEvent += TemperatureUnitService_TemperatureUnitChangedEvent;
             _upTEC.PlatformSequenceEvent += _upTEC_PlatformSequenceEvent;
-            App.Current.Exit += Current_Exit;
+            Application.Current.Exit += Current_Exit;
 
             _timer.Elapsed += Timer_Elapsed;
             _groupTask.Task += GroupTask_Task;
@@ -1028,7 +1028,7 @@ namespace melleVex.upTEC.ViewModels
                         _upTEC.ConfigurationLoadedEvent -= UpTEC_ConfigurationLoadedEvent;
                         temperatureUnitService.TemperatureUnitChangedEvent -= TemperatureUnitService_TemperatureUnitChangedEvent;
                         _upTEC.PlatformSequenceEvent -= _upTEC_PlatformSequenceEvent;
-                        App.Current.Exit -= Current_Exit;
+                        Application.Current.Exit -= Current_Exit;
 
                         LocalizationServiceTemplate<UpTecLocalizationKey>.LanguageChangedEvent -= UpTecLocalizationService_LanguageChangedEvent;
 
@@ -1410,7 +1410,7 @@ namespace melleVex.upTEC.ViewModels
                                     {
                                         sb.Append($"{tempDeviati},");
                                     }
-                                    if (double.IsNaN(tempDeviati))
+                                    if (double.IsNaN(curr))
                                     {
                                         sb.Append(",");
                                     }
