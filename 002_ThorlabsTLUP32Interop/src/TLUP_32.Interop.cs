@@ -232,6 +232,49 @@ namespace Thorlabs.TLUP_32.Interop
 		}
 
 		/// <summary>
+		/// Steinhart-Hart parameters A to F from the exponential (beta) model: t0 in K, r0 in Ohm.
+		/// </summary>
+		public Int32 ConvertExponentialParameterToSteinhartHartParameter(Double t0, Double r0, Double beta, out Double Steinhart_Hart_Param_A, out Double Steinhart_Hart_Param_B, out Double Steinhart_Hart_Param_C, out Double Steinhart_Hart_Param_D, out Double Steinhart_Hart_Param_E, out Double Steinhart_Hart_Param_F)
+			=> NativeMethods.TestForError(handle, NativeMethods.convertExponentialParameterToSteinhartHartParameter(handle, t0, r0, beta, out Steinhart_Hart_Param_A, out Steinhart_Hart_Param_B, out Steinhart_Hart_Param_C, out Steinhart_Hart_Param_D, out Steinhart_Hart_Param_E, out Steinhart_Hart_Param_F));
+
+		/// <summary>
+		/// Thermistor configuration of a physical channel: current range and Steinhart-Hart parameters.
+		/// </summary>
+		public Int32 SetThermSensConfiguration(UInt16 Number_Of_Hardware_Channel, TLUP_TEMP_THERMISTOR_TEMPERATURE_RANGE Temperature_Range, Double Steinhart_Hart_Param_A, Double Steinhart_Hart_Param_B, Double Steinhart_Hart_Param_C, Double Steinhart_Hart_Param_D, Double Steinhart_Hart_Param_E, Double Steinhart_Hart_Param_F)
+			=> NativeMethods.TestForError(handle, NativeMethods.setThermSensConfig(handle, Number_Of_Hardware_Channel, (UInt16)Temperature_Range, Steinhart_Hart_Param_A, Steinhart_Hart_Param_B, Steinhart_Hart_Param_C, Steinhart_Hart_Param_D, Steinhart_Hart_Param_E, Steinhart_Hart_Param_F));
+
+		public Int32 GetThermSensConfiguration(UInt16 Number_Of_Hardware_Channel, out TLUP_TEMP_THERMISTOR_TEMPERATURE_RANGE Temperature_Range, out Double Steinhart_Hart_Param_A, out Double Steinhart_Hart_Param_B, out Double Steinhart_Hart_Param_C, out Double Steinhart_Hart_Param_D, out Double Steinhart_Hart_Param_E, out Double Steinhart_Hart_Param_F)
+		{
+			UInt16 range;
+			Int32 returnValue = NativeMethods.getThermSensConfig(handle, Number_Of_Hardware_Channel, out range, out Steinhart_Hart_Param_A, out Steinhart_Hart_Param_B, out Steinhart_Hart_Param_C, out Steinhart_Hart_Param_D, out Steinhart_Hart_Param_E, out Steinhart_Hart_Param_F);
+			Temperature_Range = (TLUP_TEMP_THERMISTOR_TEMPERATURE_RANGE)range;
+			return NativeMethods.TestForError(handle, returnValue);
+		}
+
+		public Int32 SetRtdSensorConfiguration(UInt16 Number_Of_Hardware_Channel, TLUP_TEMP_RTD_TYPE RTD_Type, TLUP_TEMP_RTD_CURVE Curve_Type)
+			=> NativeMethods.TestForError(handle, NativeMethods.setRtdSensConfig(handle, Number_Of_Hardware_Channel, (UInt16)RTD_Type, (UInt16)Curve_Type));
+
+		public Int32 GetRtdSensorConfiguration(UInt16 Number_Of_Hardware_Channel, out TLUP_TEMP_RTD_TYPE RTD_Type, out TLUP_TEMP_RTD_CURVE Curve_Type)
+		{
+			UInt16 type, curve;
+			Int32 returnValue = NativeMethods.getRtdSensConfig(handle, Number_Of_Hardware_Channel, out type, out curve);
+			RTD_Type = (TLUP_TEMP_RTD_TYPE)type;
+			Curve_Type = (TLUP_TEMP_RTD_CURVE)curve;
+			return NativeMethods.TestForError(handle, returnValue);
+		}
+
+		public Int32 SetTcSensConfig(UInt16 Number_Of_Hardware_Channel, TLUP_TEMP_TC_TYPE TC_Type)
+			=> NativeMethods.TestForError(handle, NativeMethods.setTcSensConfig(handle, Number_Of_Hardware_Channel, (UInt16)TC_Type));
+
+		public Int32 GetTcSensConfig(UInt16 Number_Of_Hardware_Channel, out TLUP_TEMP_TC_TYPE TC_Type)
+		{
+			UInt16 type;
+			Int32 returnValue = NativeMethods.getTcSensConfig(handle, Number_Of_Hardware_Channel, out type);
+			TC_Type = (TLUP_TEMP_TC_TYPE)type;
+			return NativeMethods.TestForError(handle, returnValue);
+		}
+
+		/// <summary>
 		/// Physical channels to be measured: eight entries, unused ones 255.
 		/// </summary>
 		public Int32 SetMeasChanList([In, Out] Byte[] Channel_List)

@@ -5,6 +5,8 @@ using System.Windows.Interop;
 using CommonServiceLocator;
 using melleVex.upTEC;
 using melleVex.upTEC.Localization;
+using melleVex.UpTemp;
+using melleVex.UpTemp.Localization;
 using MelleVex.Share;
 using MelleVex.Share.Common;
 using MelleVex.Share.Localization;
@@ -33,6 +35,7 @@ namespace MelleVex.Shell
         private static readonly (Type Entry, Func<ILocalizationService> Localization)[] Plugins =
         {
             (typeof(UpTecPluginEntry), UpTecLocalizationService.GetInstance),
+            (typeof(UpTempPluginEntry), UpTempLocalizationService.GetInstance),
         };
 
         protected override void OnStartup(StartupEventArgs e)

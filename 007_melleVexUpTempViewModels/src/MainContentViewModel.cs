@@ -326,7 +326,8 @@ namespace melleVex.UpTemp.ViewModels
             }
 
             //更新offsetIconToolTip
-            _offsets = _model.GetOffsetList();
+            var packedOffsets = new Queue<double>(_model.GetOffsetList());
+            _offsets = _channelAvailable.Select(available => available ? packedOffsets.Dequeue() : 0).ToArray();
             // The tooltip shows the unit symbol next to each offset, so it is rebuilt with the
             // offsets the device reports after the unit change.
             UpdateOffsetsWarnIconToolTip();
@@ -651,7 +652,7 @@ namespace melleVex.UpTemp.ViewModels
             // running time to finish before the NaN markers are appended.
             _stopEvent.WaitOne((int)_timer.Interval, false);
 
-            if (_isLogging)
+            if (_isLogging && _startIndexInDataSet != null)
             {
                 // Data set columns are 1-based, so column n lies (n - 1) intervals after the set's
                 // start. With a start of 10:00:00, a 5 s interval and column 3, this gives
@@ -739,9 +740,9 @@ namespace melleVex.UpTemp.ViewModels
                                 // DataCollection always stores Celsius, and the F and K series are
                                 // derived from it later.
                                 temp[i] = ConvertCurrentTemperatureToCelsius(temp[i]);
-                                _model.DataCollection[i].Item2.Add(
-                                    new Tuple<DateTime, double>(dateTime, temp[i]));
                             }
+                            _model.DataCollection[i].Item2.Add(
+                                new Tuple<DateTime, double>(dateTime, temp[i]));
                         }
                     }
                     else
@@ -784,11 +785,8 @@ namespace melleVex.UpTemp.ViewModels
 
                             for (byte i = 0; i < channelCount; i++)
                             {
-                                if (_channelAvailable[i])
-                                {
-                                    _model.DataCollection[i].Item2.Add(
-                                        new Tuple<DateTime, double>(dateTime, temp[i]));
-                                }
+                                _model.DataCollection[i].Item2.Add(
+                                    new Tuple<DateTime, double>(dateTime, temp[i]));
                             }
                         }
 
@@ -1410,7 +1408,10 @@ namespace melleVex.UpTemp.ViewModels
             get { return _currentLoggingIntervalUnit; }
             set
             {
+                int seconds = GetLoggingIntervalInSec(_loggingInterval);
                 SetProperty(ref _currentLoggingIntervalUnit, value);
+                if (_loggingInterval >= 0)
+                    _loggingInterval = GetLoggingIntervalInCurrentUnit(seconds);
                 UpdateLoggingIntervalRange();
             }
         }

@@ -510,32 +510,34 @@ STATUS TLUP_getTemperatureRangesFromSteinhartHartParameters(HANDLE h, double a, 
     END
 }
 
-static int bad_channel(const instr_t *d, uint16_t ch) { return ch < 1 || ch > (d->sens_config == 2 ? 4 : CHANNELS); }
+/* Every channel keeps a configuration of each sensor kind; with RTD sensors only channels 1 to 4 measure. */
+static int bad_channel(uint16_t ch) { return ch < 1 || ch > CHANNELS; }
+static int bad_measured_channel(const instr_t *d, uint16_t ch) { return ch < 1 || ch > (d->sens_config == 2 ? 4 : CHANNELS); }
 
 STATUS TLUP_setThermSensConfig(HANDLE h, uint16_t ch, uint16_t range, double a, double b, double c, double dd, double e, double f)
 {
-    BEGIN(TEMP) IDLE_ONLY if (bad_channel(d, ch)) st = ERR_PARAM1; else if (range > 8) st = ERR_PARAM2;
+    BEGIN(TEMP) IDLE_ONLY if (bad_channel(ch)) st = ERR_PARAM1; else if (range > 8) st = ERR_PARAM2;
     else { double p[6] = {a, b, c, dd, e, f}; memcpy(d->therm[ch - 1], p, sizeof p); d->therm_range[ch - 1] = range; }
     END
 }
 STATUS TLUP_getThermSensConfig(HANDLE h, uint16_t ch, uint16_t *range, double *a, double *b, double *c, double *dd, double *e, double *f)
 {
-    BEGIN(TEMP) if (bad_channel(d, ch)) st = ERR_PARAM1;
+    BEGIN(TEMP) if (bad_channel(ch)) st = ERR_PARAM1;
     else { double *p = d->therm[ch - 1]; *range = d->therm_range[ch - 1]; *a = p[0]; *b = p[1]; *c = p[2]; *dd = p[3]; *e = p[4]; *f = p[5]; }
     END
 }
 STATUS TLUP_setRtdSensConfig(HANDLE h, uint16_t ch, uint16_t type, uint16_t curve)
 {
-    BEGIN(TEMP) IDLE_ONLY if (bad_channel(d, ch)) st = ERR_PARAM1; else if (type < 1 || type > 4) st = ERR_PARAM2;
+    BEGIN(TEMP) IDLE_ONLY if (bad_channel(ch)) st = ERR_PARAM1; else if (type < 1 || type > 4) st = ERR_PARAM2;
     else if (curve < 1 || curve > 4) st = (STATUS)0xBFFC0904; else { d->rtd_type[ch - 1] = type; d->rtd_curve[ch - 1] = curve; }
     END
 }
 STATUS TLUP_getRtdSensConfig(HANDLE h, uint16_t ch, uint16_t *type, uint16_t *curve)
-{ BEGIN(TEMP) if (bad_channel(d, ch)) st = ERR_PARAM1; else { *type = d->rtd_type[ch - 1]; *curve = d->rtd_curve[ch - 1]; } END }
+{ BEGIN(TEMP) if (bad_channel(ch)) st = ERR_PARAM1; else { *type = d->rtd_type[ch - 1]; *curve = d->rtd_curve[ch - 1]; } END }
 STATUS TLUP_setTcSensConfig(HANDLE h, uint16_t ch, uint16_t type)
-{ BEGIN(TEMP) IDLE_ONLY if (bad_channel(d, ch)) st = ERR_PARAM1; else if (type < 1 || type > 8) st = ERR_PARAM2; else d->tc_type[ch - 1] = type; END }
+{ BEGIN(TEMP) IDLE_ONLY if (bad_channel(ch)) st = ERR_PARAM1; else if (type < 1 || type > 8) st = ERR_PARAM2; else d->tc_type[ch - 1] = type; END }
 STATUS TLUP_getTcSensConfig(HANDLE h, uint16_t ch, uint16_t *type)
-{ BEGIN(TEMP) if (bad_channel(d, ch)) st = ERR_PARAM1; else *type = d->tc_type[ch - 1]; END }
+{ BEGIN(TEMP) if (bad_channel(ch)) st = ERR_PARAM1; else *type = d->tc_type[ch - 1]; END }
 
 STATUS TLUP_setMeasChanList(HANDLE h, uint8_t *list)
 {
@@ -543,7 +545,7 @@ STATUS TLUP_setMeasChanList(HANDLE h, uint8_t *list)
         uint8_t sorted[CHANNELS]; int seen = 0, n = 0;
         for (int i = 0; i < CHANNELS && st == OK; i++) {
             if (list[i] == NONE) continue;
-            if (bad_channel(d, list[i]) || (seen & (1 << list[i]))) st = ERR_PARAM1;
+            if (bad_measured_channel(d, list[i]) || (seen & (1 << list[i]))) st = ERR_PARAM1;
             seen |= 1 << list[i];
         }
         for (int c = 1; c <= CHANNELS; c++) if (seen & (1 << c)) sorted[n++] = (uint8_t)c;
