@@ -100,7 +100,7 @@ namespace MelleVex.Tests
                 tec.ThrowErrorsAsException = false;
                 try
                 {
-                    Assert.Equal((int)T32.TLUP_RETURN_CODES.InstrErrorParameter1OutOfRange, tec.SetTecCurrLimit(max * 2));
+                    Assert.Equal((int)T64.TLUP_RETURN_CODES.InstrErrorParameter1OutOfRange, tec.SetTecCurrLimit(max * 2));
                 }
                 finally
                 {
