@@ -130,8 +130,14 @@ namespace MelleVex.Tests
         }
 
         [Fact]
-        public void RZeroAndBetaComeBackAsSteinhartHart()
+        public void SensorSettingsOfAChannelComeBackAndRZeroBetaAsSteinhartHart()
         {
+            _model.SetThermocoupleType(5, TLUP_TEMP_TC_TYPE.Type_S);
+            Assert.Equal(TLUP_TEMP_TC_TYPE.Type_S, _model.GetThermocoupleType(5));
+            _model.SetRtdConfiguration(3, TLUP_TEMP_RTD_TYPE.Type_PT500, TLUP_TEMP_RTD_CURVE.Curve_Japan);
+            _model.GetRtdConfiguration(3, out var rtdType, out var rtdCurve);
+            Assert.Equal((TLUP_TEMP_RTD_TYPE.Type_PT500, TLUP_TEMP_RTD_CURVE.Curve_Japan), (rtdType, rtdCurve));
+
             _model.SetThermistorParameters(2, TLUP_TEMP_THERMISTOR_TEMPERATURE_RANGE.Range_10UA, new R0PlusBetaParameters { R0 = 10000, Beta = 3950, T0 = 298.15 });
             var sh = _model.GetThermistorParameters(2, out var range);
             Assert.Equal(TLUP_TEMP_THERMISTOR_TEMPERATURE_RANGE.Range_10UA, range);
