@@ -16,7 +16,7 @@ namespace MelleVex.Tests
     {
         public const string TempResource = "USB0::0x1313::0x80F8::M00111::INSTR", TecResource = "USB0::0x1313::0x80F9::M00222::INSTR";
 
-        public static void UseDevices(string devices = null)
+        internal static void UseDevices(string devices = null)
             => Environment.SetEnvironmentVariable("TLUP_DEVICES", devices ?? $"upTEMP,M00111,{TempResource},1234567;upTEC,M00222,{TecResource}");
 
         public TlupTests() => UseDevices();
