@@ -93,9 +93,6 @@ namespace Thorlabs.TLUP_32.Interop
 
 		public Int32 IdentificationQuery(StringBuilder Manufacturer_Name, StringBuilder Device_Name, StringBuilder Serial_Number, StringBuilder Firmware_Revision)
 			=> NativeMethods.TestForError(handle, NativeMethods.identificationQuery(handle, Manufacturer_Name, Device_Name, Serial_Number, Firmware_Revision));
-
-		public Int32 ErrorMessage(Int32 errorCode, StringBuilder errorMessage)
-			=> NativeMethods.TestForError(handle, NativeMethods.error_message(handle, errorCode, errorMessage));
 		#endregion
 
 		#region Common settings

@@ -12,7 +12,6 @@ namespace Thorlabs.DFULib_32
         public ushort DeviceID { get; internal set; }
         public ushort ProductID { get; internal set; }
         public ushort VendorID { get; internal set; }
-        public ushort BcdDFU { get; internal set; }
     }
 
     /// <summary>
@@ -63,7 +62,7 @@ namespace Thorlabs.DFULib_32
         /// <summary>
         /// The whole file content.
         /// </summary>
-        public byte[] ReadAll()
+        internal byte[] ReadAll()
         {
             try
             {
@@ -109,7 +108,6 @@ namespace Thorlabs.DFULib_32
                 DeviceID = BitConverter.ToUInt16(data, s),
                 ProductID = BitConverter.ToUInt16(data, s + 2),
                 VendorID = BitConverter.ToUInt16(data, s + 4),
-                BcdDFU = BitConverter.ToUInt16(data, s + 6),
             };
         }
 

@@ -273,7 +273,7 @@ namespace melleVex.UpTemp.Model
             }
         }
 
-        public StheinhartHartParameters ToSteinhartHart(R0PlusBetaParameters parameters)
+        private StheinhartHartParameters ToSteinhartHart(R0PlusBetaParameters parameters)
         {
             lock (_lock)
             {
