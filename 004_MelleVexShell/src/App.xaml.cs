@@ -54,6 +54,7 @@ namespace MelleVex.Shell
 
             // Subscribes to the plug-ins' module events before any is published.
             CommonServices.GetInstance();
+            ReconnectionManager.GetInstaince();
 
             var localizationManager = container.Resolve<LocalizationManager>();
             localizationManager.Register(ShellLocalizationService.GetInstance());

@@ -326,8 +326,7 @@ namespace melleVex.UpTemp.ViewModels
             }
 
             //更新offsetIconToolTip
-            var packedOffsets = new Queue<double>(_model.GetOffsetList());
-            _offsets = _channelAvailable.Select(available => available ? packedOffsets.Dequeue() : 0).ToArray();
+            _offsets = _model.GetOffsets();
             // The tooltip shows the unit symbol next to each offset, so it is rebuilt with the
             // offsets the device reports after the unit change.
             UpdateOffsetsWarnIconToolTip();
@@ -1093,6 +1092,7 @@ namespace melleVex.UpTemp.ViewModels
                 {
                     try
                     {
+                        StopTask();
                         ClearCommandExecute();
 
                         ChartContentDiscription = this.localizationService.GetLocalizationString(ChartTitleWhenLiving);

@@ -415,7 +415,7 @@ STATUS TLUP_setTecPidParams(HANDLE h, double p, double i, double dd, double peri
 {
     BEGIN(TEC)
     double in[4] = {p, i, dd, period}, tmp;
-    for (int k = 0; k < 4 && st == OK; k++) if (set_checked(in[k], k < 3 ? R_SHARE : R_PERIOD, &tmp) != OK) st = ERR_PARAM1 - k;
+    for (int k = 0; k < 4 && st == OK; k++) if (set_checked(in[k], k < 3 ? R_SHARE : R_PERIOD, &tmp) != OK) st = ERR_PARAM1 + k;
     if (st == OK) memcpy(d->pid, in, sizeof in);
     END
 }

@@ -30,13 +30,14 @@ namespace MelleVex.Tests
         [Fact]
         public void ReadsARangeSpreadOverSeveralRecordsBehindAnExtendedAddress()
         {
-            var result = Read(0x08000004, 40,
+            var lines = new[] {
                 Record(4, 0, 0x08, 0x00),
                 Record(0, 0x0000, Range(0, 16)),
                 Record(0, 0x0010, Range(16, 16)),
                 Record(0, 0x0020, Range(32, 16)),
-                Record(1, 0));
-            Assert.Equal(Range(4, 40), result);
+                Record(1, 0) };
+            Assert.Equal(Range(4, 40), Read(0x08000004, 40, lines));
+            Assert.Equal(Range(40, 8), Read(0x08000028, 8, lines)); // ends with the last record
         }
 
         [Theory]

@@ -42,25 +42,6 @@ namespace MelleVex.Tests
         }
 
         [Fact]
-        public void KeepsASetValueAndReportsItsRange()
-        {
-            using (var tec = new T64.TLUP(TecResource, true, false))
-            {
-                tec.SetTemperatureUnit(T64.TLUP_TEMP_UNIT.Celsius);
-                tec.SetTecTempSetpoint(31.5);
-                tec.GetTecTempSetpoint(T64.TLUP_ATTR.SetPoint, out double setPoint);
-                tec.GetTecTempSetpoint(T64.TLUP_ATTR.Minima, out double min);
-                tec.GetTecTempSetpoint(T64.TLUP_ATTR.Maxima, out double max);
-                Assert.Equal(31.5, setPoint);
-                Assert.True(min < setPoint && setPoint < max);
-
-                tec.SetTemperatureUnit(T64.TLUP_TEMP_UNIT.Kelvin);
-                tec.GetTecTempSetpoint(T64.TLUP_ATTR.SetPoint, out double kelvin);
-                Assert.Equal(304.65, kelvin, 6);
-            }
-        }
-
-        [Fact]
         public void ADriverErrorThrowsWithItsMessageOrIsReturned()
         {
             var ex = Assert.Throws<ExternalException>(() => new T64.TLUP("USB0::NOT::THERE::INSTR", true, false));

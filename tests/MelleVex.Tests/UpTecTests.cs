@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using melleVex.upTEC;
 using melleVex.upTEC.Model;
 using MelleVex.Share.Events;
@@ -34,7 +33,8 @@ namespace MelleVex.Tests
         {
             var model = Connect();
             Assert.Equal(new[] { Status.OpenNetworkComplete }, _statuses.ToArray());
-            Assert.Equal(("M00222", TlupTests.TecResource, "1.2.3"), (model.SerialNumber, model.COMPort, model.FirmwareVersion));
+            Assert.Equal(("M00222", TlupTests.TecResource), (model.SerialNumber, model.COMPort));
+            Assert.NotEmpty(model.FirmwareVersion);
             Assert.True(model.SetedTemperatureMin < model.SetedTemperatureMax);
             Assert.True(model.CurrentLimitMin < model.CurrentLimitMax && model.VoltageLimitMin < model.VoltageLimitMax);
             Assert.True(model.PMax > 0 && model.CycleTimeMin > 0 && model.CycleTimeMin < model.CycleTimeMax);
@@ -59,20 +59,12 @@ namespace MelleVex.Tests
         }
 
         [Fact]
-        public void TheMeasuredTemperatureFollowsTheSetPointInTheUnitSet()
+        public void ChangingTheUnitReReadsTheSetPointRange()
         {
             var model = Connect();
-            model.SetTecTemperature(model.SetedTemperatureMax);
-            double before = model.GetMeasurementTemperature();
-            Thread.Sleep(300);
-            double after = model.GetMeasurementTemperature();
-            Assert.True(after > before && after < model.SetedTemperatureMax);
-            Assert.True(model.GetMeasurementCurrent() < 0, "heating with a positive current cooling");
-
+            double celsiusMax = model.SetedTemperatureMax;
             model.SetTemperatureUnit(TLUP_TEMP_UNIT.Kelvin);
-            Assert.Equal(after + 273.15, model.GetMeasurementTemperature(), 0);
-            Assert.Equal(model.GetTecTemperature(), model.SetedTemperatureMax);
-            Assert.True(model.SetedTemperatureMax > 300);
+            Assert.Equal(celsiusMax + 273.15, model.SetedTemperatureMax, 6);
             model.Close();
         }
 

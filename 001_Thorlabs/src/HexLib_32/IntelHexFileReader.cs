@@ -195,7 +195,7 @@ namespace Thorlabs.HexLib_32
 
                         //sur, if record data word and length needed overlap, then read only the amount of 
                         //necessary bytes
-                        if ((start + length >= rangeStart) && (start + length < rangeEnd))
+                        if ((start + length >= rangeStart) && (start + length <= rangeEnd))
                         {
                             // The whole range lies in this record, so only length bytes are
                             // copied, starting at offset.

@@ -61,7 +61,7 @@ namespace MelleVex.Shell.ViewModels {
             bool? result = saveFileDialog.ShowDialog();
             if (result == true) {
                 try {
-                    using (FileStream fileStream = File.OpenWrite(saveFileDialog.FileName)) {
+                    using (FileStream fileStream = File.Create(saveFileDialog.FileName)) {
                         using (StreamWriter sw = new StreamWriter(fileStream)) {
                             sw.Write(Log);
                         }

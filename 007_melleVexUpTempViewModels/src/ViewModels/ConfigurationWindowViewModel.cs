@@ -162,7 +162,7 @@ namespace melleVex.UpTemp.ViewModels
             try
             {
                 _model.SetSensorType(_sensorType);
-                _model.SetChannelAvailable(Channels.Select(c => (byte)(c.Measured ? 1 : 0)).ToArray());
+                _model.SetChannelAvailable(Channels.Select(c => (byte)(c.Measured && (_sensorType != TLUP_TEMP_SOURCE.Sens_4RTD || c.Number <= 4) ? 1 : 0)).ToArray());
                 foreach (var channel in Channels)
                 {
                     if (_sensorType == TLUP_TEMP_SOURCE.Sens_8TH)
