@@ -84,8 +84,7 @@ namespace MelleVex.Share
 
         #region Static
 		/// <summary>
-		/// Every instance subscribes and is never unsubscribed, so displays stay referenced by this
-		/// static event.
+		/// Each instance is subscribed only while it is loaded, so a removed display is not kept.
 		/// </summary>
 		public static event Action DegreeUnitChangeEvent;
 		public static event System.EventHandler<PropertyChangedEventArgs> StaticPropertyChanged;
@@ -112,8 +111,12 @@ namespace MelleVex.Share
 			binding.Source = this;
 			binding.StringFormat = "F2";
 			base.SetBinding(TextProperty, binding);
-			// Re-coerces this instance when the shared unit changes so the shown value follows it.
-			DegreeUnitChangeEvent += () => { CoerceValue(TemperatureProperty); };
+			// Re-coerces this instance when the shared unit changes so the shown value follows it;
+			// on loading it catches up with a change made while it was unloaded.
+			Loaded += (s, e) => { DegreeUnitChangeEvent += OnDegreeUnitChange; OnDegreeUnitChange(); };
+			Unloaded += (s, e) => DegreeUnitChangeEvent -= OnDegreeUnitChange;
 		}
+
+		private void OnDegreeUnitChange() => CoerceValue(TemperatureProperty);
     }
 }

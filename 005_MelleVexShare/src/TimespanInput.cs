@@ -67,8 +67,8 @@ namespace MelleVex.Share
             var ctrl = (TimespanInput)sender;
             if (ctrl.IsPopupOpened)
             {
-                // Throws if focus left every element, because FocusedElement is then null.
-                if (Keyboard.FocusedElement.GetType() == typeof(Control))
+                // Focus that left every element (FocusedElement null) is pulled back as well.
+                if (Keyboard.FocusedElement?.GetType() == typeof(Control))
                     Keyboard.Focus(ctrl);
                 else if (!IsDescendant(ctrl, (DependencyObject)Keyboard.FocusedElement))
                     Keyboard.Focus(ctrl);
@@ -301,7 +301,11 @@ namespace MelleVex.Share
 
             // The TimeSpan constructor normalises overflowing parts, e.g. 0d 0h 90m 0s becomes
             // 1h30m, and the change callback writes the normalised parts back.
+            var timeSpan = ctrl.TimeSpan;
             ctrl.TimeSpan = new TimeSpan(ctrl.Days, ctrl.Hours, ctrl.Minutes, ctrl.Seconds);
+            // A value coerced back to the current one raises no change, so the parts are
+            // rewritten from it here.
+            if (ctrl.TimeSpan == timeSpan) TimeSpanPropertyChangedCallback(d, e);
             ctrl.TimeSpanString = ctrl.GetTimeSpanString();
         }
 

@@ -18,15 +18,17 @@ namespace MelleVex.Share
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Throws when Value or the bound value is null; lowercasing uses the current culture.
-            return Value.ToString().ToLower() == value.ToString().ToLower() ? EqualResult : NotEqualResult;
+            // Throws when Value is null; a null bound value gives NotEqualResult. Lowercasing uses
+            // the current culture.
+            return Value.ToString().ToLower() == value?.ToString().ToLower() ? EqualResult : NotEqualResult;
         }
 
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Returns Value only for input matching EqualResult; anything else gives null.
-            return value.ToString().ToLower() == EqualResult.ToString().ToLower() ? Value : null;
+            // Returns Value only for input matching EqualResult; anything else leaves the source as
+            // it is.
+            return value.ToString().ToLower() == EqualResult.ToString().ToLower() ? Value : Binding.DoNothing;
         }
     }
 }

@@ -485,7 +485,7 @@ namespace melleVex.upTEC.ViewModels
             OnPropertyChanged(nameof(CycleTime));
 
             // Also need to update ZoomConstrain since cycle time(chart refresh rate) may be changed
-            ZoomConstrain = TimeSpan.FromMilliseconds(_timer.Interval * 2);
+            ZoomConstrain = TimeSpan.FromMilliseconds(_cycleTime * 1000 * 2);
         }
 
         private double _periodDuration = 50d;

@@ -490,10 +490,10 @@ namespace melleVex.UpTemp.ViewModels
 
         /// <summary>
         /// The poll period grows with the number of available channels. With 4 channels it is 180 ×
-        /// 4 = 720 ms. With no available channel it is 0, and Timer_Elapsed then returns straight
-        /// away.
+        /// 4 = 720 ms. With no available channel it is one period of 180 ms, and Timer_Elapsed then
+        /// returns straight away.
         /// </summary>
-        private int timerInterval => 180 * _availableChannelCount;
+        private int timerInterval => 180 * Math.Max(_availableChannelCount, 1);
         #endregion
 
         private void RenderableSeries_IsVisibleChanged(object sender, EventArgs e)
@@ -691,6 +691,8 @@ namespace melleVex.UpTemp.ViewModels
 
             try
             {
+                // Signalled again in finally, so StopTask waits for a tick that is running.
+                _stopEvent.Reset();
                 if (_isLogging && _loggingListUpdated)
                 {
                     DateTime dateTime;
@@ -874,7 +876,7 @@ namespace melleVex.UpTemp.ViewModels
             }
             finally
             {
-                _stopEvent.Reset();
+                _stopEvent.Set();
             }
         }
 
@@ -1197,6 +1199,7 @@ namespace melleVex.UpTemp.ViewModels
                             // with only the time column name.
                             if (RenderableSeries.Count == 0)
                             {
+                                _owmService.UnregisterOpenedObject(_model.SerialNumber);
                                 return;
                             }
 
@@ -1283,8 +1286,8 @@ namespace melleVex.UpTemp.ViewModels
                 {
                     MessageBox.Show(message, localizationService.GetLocalizationString(UpTempLocalizationKey.Error));
                 }));
+                _messageShowed = false;
             }
-            _messageShowed = false;
         }
 
         private void ShowMessage(string message)
@@ -1462,7 +1465,8 @@ namespace melleVex.UpTemp.ViewModels
                                     do
                                     {
                                         Thread.Sleep(500);
-                                    } while (UpdateLoggingDataList(false) == false);
+                                    } while (!_loggingMonitorCancellationTokenSource.IsCancellationRequested
+                                             && UpdateLoggingDataList(false) == false);
                                 }
 
                                 _loggingListUpdated = true;

@@ -38,12 +38,15 @@ namespace MelleVex.Tests
                 Record(1, 0) };
             Assert.Equal(Range(4, 40), Read(0x08000004, 40, lines));
             Assert.Equal(Range(40, 8), Read(0x08000028, 8, lines)); // ends with the last record
+            Assert.Equal(Range(4, 8), Read(0x80000004, 8, Record(4, 0, 0x80, 0x00), Record(0, 0, Range(0, 16))));
         }
 
         [Theory]
         [InlineData("10000000", HEX_ReaderException.Code.INV_REC_START)]
         [InlineData(":0100000000FE", HEX_ReaderException.Code.CRC_MISSMATCH)]
         [InlineData(":00000003FD", HEX_ReaderException.Code.INV_TYPE)]
+        [InlineData(":10001000101112", HEX_ReaderException.Code.INV_RECORT_FORMAT)]
+        [InlineData(":00000001FE", HEX_ReaderException.Code.CRC_MISSMATCH)]
         public void RejectsABadLineAndNamesIt(string line, HEX_ReaderException.Code code)
         {
             var ex = Assert.Throws<HEX_ReaderException>(() => Read(0, 1, line));

@@ -72,15 +72,17 @@ namespace MelleVex.Tests
                 + string.Concat(keys.Select(k => $"<Text key=\"{k}\" value=\"{k} in {name}\"/>")) + "</Module></Language>");
 
         [Fact]
-        public void LoadsCompleteLanguageFilesAndSkipsOneMissingAKey()
+        public void LoadsCompleteLanguageFilesAndNamesOneMissingAKey()
         {
             TestLocalization.Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             WriteLanguage(TestLocalization.Folder, "English", "Hello", "Bye");
-            WriteLanguage(TestLocalization.Folder, "Deutsch", "Hello");
 
             var service = new TestLocalization();
             Assert.Equal(new[] { "English" }, service.Languages);
             Assert.Equal("Bye in English", service.GetLocalizationString(Key.Bye));
+
+            WriteLanguage(TestLocalization.Folder, "Deutsch", "Hello");
+            Assert.Contains("Deutsch.language", Assert.Throws<InvalidOperationException>(() => new TestLocalization()).Message);
         }
 
         [Fact]
@@ -110,6 +112,7 @@ namespace MelleVex.Tests
         public async Task ReadsTheUpdateInformationFromTheServer()
         {
             var older = new SoftwareUpdateService("1.0.9.9", UpdateServer.Uri);
+            Assert.False(older.IsNewVersionAvailable); // before the check
             await older.CheckInfoFromServer();
             Assert.Equal("1.1.0.0", older.LatestVersion);
             Assert.True(older.IsNewVersionAvailable);

@@ -82,6 +82,11 @@ namespace MelleVex.Tests
             var reloaded = Services(Dev("FN1"));
             Assert.Equal("Oven", reloaded.GetFriendlyName("FN1"));
             Assert.Equal("Oven", reloaded.GetAllDevicesInfos().Single().FriendlyName);
+
+            Settings.Default.FirendlyName = "not xml";
+            var unreadable = Services(Dev("FN1"));
+            Assert.Null(unreadable.GetAllDevicesInfos().Single().FriendlyName);
+            unreadable.UpdateFriendlyName("FN1", "Oven");
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace Thorlabs.HexLib_32
         public HEX_FileReader(FileStream stream)
         {
             if (null == stream)
-                throw new ArgumentNullException("Can not read hex data from null stream");
+                throw new ArgumentNullException(nameof(stream), "Can not read hex data from null stream");
 
             // The reader takes over the stream; Dispose closes the reader, and with it the stream.
             LineReaderStream = new StreamReader(stream);

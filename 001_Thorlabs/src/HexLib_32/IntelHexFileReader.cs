@@ -134,9 +134,8 @@ namespace Thorlabs.HexLib_32
         public IntelHEX_Reader(FileStream stream) : base(stream)
         {
             UpperAddressBytes = 0;
-            // Data bytes beyond 100 in a record are still counted in the checksum but are not
-            // stored.
-            RecordData = new byte[100];
+            // Holds the longest record the length byte allows, 255 data bytes.
+            RecordData = new byte[255];
             ResultIndex = 0;
             FoundStart = false;
             // Holds the hex digits of one field; the largest field is the 4 digit address.
@@ -168,7 +167,7 @@ namespace Thorlabs.HexLib_32
                         throw new HEX_ReaderException(HEX_ReaderException.Code.INV_RECORT_FORMAT, line);
                     // Sets bits 16 to 31 of later data addresses; e.g. data 0x08 0x00 gives upper
                     // address 0x08000000.
-                    UpperAddressBytes = (ulong) (((RecordData[0] << 8) + RecordData[1]) << 16);
+                    UpperAddressBytes = (ulong) ((RecordData[0] << 8) + RecordData[1]) << 16;
                     break;
                 case IntelHexRecordType.INTEL_HEX_EXT_SEG_ADDR_RECORD:
                     if (2 != record.Length)
@@ -311,7 +310,8 @@ namespace Thorlabs.HexLib_32
                         hexBufPos++;
                         if (hexBufPos >= 2)
                         {
-                            parseState = ParseState.HEX_DATA;
+                            // A record without data goes straight on to its checksum.
+                            parseState = record.Length == 0 ? ParseState.HEX_CRC : ParseState.HEX_DATA;
                             var type = Convert.ToByte(ByteArrayToHexVal(HexByteBuf, hexBufPos));
                             // Only types 0, 1, 2, 4 and 5 are accepted.
                             if ((type == 3) || (type > 5))
@@ -333,8 +333,6 @@ namespace Thorlabs.HexLib_32
 
                             hexBufPos = 0;
                             bytesPos++;
-                            // For a record with length 0 the state stays on data, so the next two
-                            // digits are read as data rather than checksum.
                             if (bytesPos >= record.Length)
                                 parseState = ParseState.HEX_CRC;
                         }
@@ -358,6 +356,9 @@ namespace Thorlabs.HexLib_32
                 }
             }
 
+            // A line that ends before its data or checksum is complete is not a record.
+            if (parseState != ParseState.HEX_END)
+                throw new HEX_ReaderException(HEX_ReaderException.Code.INV_RECORT_FORMAT, line);
             return record;
         }
 

@@ -55,8 +55,17 @@ namespace MelleVex.Shell.Model
                     SerializeFriendlyNames();
                 }
 
-                DeserializeFriendlyNames();
-
+                try
+                {
+                    DeserializeFriendlyNames();
+                }
+                catch (Exception ex)
+                {
+                    // A setting that does not read back starts an empty dictionary, which the next
+                    // saved name overwrites.
+                    logger.Error(ex, "Read friendly names failed");
+                    _serialNumberFriendlyNameDictionary = new Dictionary<string, string>();
+                }
 
                 // Any failure here, including a missing service locator, is only logged. The
                 // instance still exists, but it may have no module subscription.
@@ -96,9 +105,8 @@ namespace MelleVex.Shell.Model
             byte[] bytes = new byte[memoryStream.Length];
             memoryStream.Seek(0, SeekOrigin.Begin);
             memoryStream.Read(bytes, 0, bytes.Length);
-            // Encoding.Default is used here and in DeserializeFriendlyNames. Both must use the
-            // same encoding, or the saved XML will not read back.
-            string result = System.Text.Encoding.Default.GetString(bytes);
+            // The serializer writes UTF-8; DeserializeFriendlyNames reads the text back as UTF-8.
+            string result = System.Text.Encoding.UTF8.GetString(bytes);
             memoryStream.Close();
 
             Properties.Settings.Default.FirendlyName = result;
@@ -107,7 +115,7 @@ namespace MelleVex.Shell.Model
 
         private void DeserializeFriendlyNames()
         {
-            MemoryStream stream = new MemoryStream(System.Text.Encoding.Default.GetBytes(Properties.Settings.Default.FirendlyName));
+            MemoryStream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Properties.Settings.Default.FirendlyName));
             XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(stream, new XmlDictionaryReaderQuotas());
             DataContractSerializer ser = new DataContractSerializer(typeof(Dictionary<string, string>));
             _serialNumberFriendlyNameDictionary = (Dictionary<string, string>)ser.ReadObject(reader, true);

@@ -173,6 +173,7 @@ namespace MelleVex.Shell.Util
                 }
                 else
                 {
+                    Marshal.FreeHGlobal(dataPointer);
                     result = false;
                 }
             }

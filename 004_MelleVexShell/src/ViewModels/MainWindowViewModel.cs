@@ -115,13 +115,13 @@ namespace MelleVex.Shell.ViewModels
                 if (_selectedDevice == null)
                 {
                     var ribbonRegion = _regionManager.Regions[RegionNames.RibbonRegionName];
-                    foreach (var view in ribbonRegion.ActiveViews)
+                    foreach (var view in ribbonRegion.ActiveViews.ToList())
                     {
                         ribbonRegion.Deactivate(view);
                     }
 
                     var mainContentRegion = _regionManager.Regions[RegionNames.MainContentRegionName];
-                    foreach (var view in mainContentRegion.ActiveViews)
+                    foreach (var view in mainContentRegion.ActiveViews.ToList())
                     {
                         mainContentRegion.Deactivate(view);
                     }
@@ -265,6 +265,9 @@ namespace MelleVex.Shell.ViewModels
             {
                 _commonServices.DisconnectDevice(disconnectedDevice.SerialNumber);
                 DeviceDetails.Remove(disconnectedDevice);
+                // The views of a removed selected device are cleared before a replacement is chosen.
+                if (_selectedDevice == disconnectedDevice)
+                    SelectedDevice = null;
 
                 // A replacement is chosen only when no device is currently selected.
                 if (_selectedDevice == null && DeviceDetails.Count != 0)

@@ -88,8 +88,8 @@ namespace MelleVex.Shell.ViewModels
             _selectedUnit = Settings.Default.SelectedUnit;
             _selectedUnitStr = _selectedUnit.GetSymbol();
             _currentLanguage = _localizationManager.CurrentLanguage;
-            // A relative path resolves against the current directory.
-            CurrentVersion = AssemblyName.GetAssemblyName("melleVex.exe").Version.ToString(); ;
+            // The version of this program's own assembly, melleVex.exe.
+            CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(); ;
         }
     }
 }

@@ -159,12 +159,24 @@ namespace MelleVex.Shell.ViewModels {
                 logger.Error(ex.ToString());
             } finally {
                 // Clearing the task and token source lets a later StartReconnection start a new
-                // loop. ReconnectionOverEvent is raised on every exit, including cancellation.
-                _reconnectionTask = null;
-                _reconnectionTaskCancellationTokenSource.Dispose();
-                _reconnectionTaskCancellationTokenSource = null;
+                // loop. They are cleared on the dispatcher thread, which adds devices and stops the
+                // loop, so neither sees them half cleared. A device queued after the last pass
+                // starts the next loop; otherwise ReconnectionOverEvent is raised, also on
+                // cancellation.
                 _dispatcher.Invoke(() => {
-                    ReconnectionOverEvent?.Invoke(this, new EventArgs());
+                    bool isCanceled = _reconnectionTaskCancellationTokenSource.IsCancellationRequested;
+                    _reconnectionTask = null;
+                    _reconnectionTaskCancellationTokenSource.Dispose();
+                    _reconnectionTaskCancellationTokenSource = null;
+                    if (isCanceled || _addedReconnectionDevices.Count == 0) {
+                        ReconnectionOverEvent?.Invoke(this, new EventArgs());
+                    } else {
+                        ReconnectionDevice di;
+                        while (_addedReconnectionDevices.TryTake(out di)) {
+                            ReconnectionDevices.Add(di);
+                        }
+                        StartReconnection();
+                    }
                 });
             }
         }
@@ -172,17 +184,23 @@ namespace MelleVex.Shell.ViewModels {
             // At most one loop runs at a time.
             if (_reconnectionTask != null) return;
             _reconnectionTaskCancellationTokenSource = new CancellationTokenSource();
+            // Started without the token, so the loop always runs and clears its fields at the end.
             _reconnectionTask = Task.Run(() => {
                 ReconnectionProcess();
-            }, _reconnectionTaskCancellationTokenSource.Token);
+            });
         }
         private void StopReconnection() {
-            if(_reconnectionTaskCancellationTokenSource != null) {
-                _reconnectionTaskCancellationTokenSource.Cancel();
-            }
+            Task reconnectionTask = null;
+            // Read and cancelled on the dispatcher thread, where the loop clears them.
+            _dispatcher.Invoke(() => {
+                if(_reconnectionTaskCancellationTokenSource != null) {
+                    _reconnectionTaskCancellationTokenSource.Cancel();
+                }
+                reconnectionTask = _reconnectionTask;
+            });
 
-            if (_reconnectionTask != null) {
-                _reconnectionTask.Wait();
+            if (reconnectionTask != null) {
+                reconnectionTask.Wait();
             }
         }
 

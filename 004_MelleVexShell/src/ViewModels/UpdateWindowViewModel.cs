@@ -30,8 +30,8 @@ namespace MelleVex.Shell.ViewModels {
             RefreshCommand = new DelegateCommand(RefreshCommandExecute, RefreshCommandCanExecute);
             DownloadCommand = new DelegateCommand(DownloadCommandExecute, DownloadCommandCanExecute);
             AppSettingsReader reader = new AppSettingsReader();
-            // The relative file name is resolved against the current directory.
-            CurrentVersion = AssemblyName.GetAssemblyName("melleVex.exe").Version.ToString();
+            // The version of this program's own assembly, melleVex.exe.
+            CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             // AppSettingsReader throws if the UpdateUri key is absent from appSettings.
             UpdateUri = (string)reader.GetValue("UpdateUri", typeof(string));
 

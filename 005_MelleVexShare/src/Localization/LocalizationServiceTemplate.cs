@@ -145,6 +145,8 @@ namespace MelleVex.Share.Localization
                 }
             }catch(Exception)
             {
+                // LoadDictionaryFromDirectory reports the file that failed.
+                throw;
             }
         }
 

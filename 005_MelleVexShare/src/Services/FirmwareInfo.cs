@@ -32,6 +32,7 @@ namespace MelleVex.Share.Services
         public async Task Downlaod(CancellationToken token, Action<int> processCallback = null)
         {
             using (WebClient client = new WebClient())
+            using (token.Register(client.CancelAsync))
             {
                 client.DownloadProgressChanged += (s, e) =>
                 {
@@ -51,12 +52,13 @@ namespace MelleVex.Share.Services
                     }
                     
                     await client.DownloadFileTaskAsync(_downloadLink, tempName);                    
-                    ZipArchive archive = ZipFile.OpenRead(fileName + ".zip");
-                    foreach (ZipArchiveEntry entry in archive.Entries.Where(en => en.FullName.EndsWith(".dfu")))
+                    using (ZipArchive archive = ZipFile.OpenRead(fileName + ".zip"))
                     {
-                        entry.ExtractToFile(fileName);
+                        foreach (ZipArchiveEntry entry in archive.Entries.Where(en => en.FullName.EndsWith(".dfu")))
+                        {
+                            entry.ExtractToFile(fileName);
+                        }
                     }
-                    archive.Dispose();
                     File.Delete(tempName);
                 }
                 catch (Exception ex)
@@ -112,11 +114,13 @@ namespace MelleVex.Share.Services
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_checkUptUrl);
                 request.Timeout = 3000;
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream());
-                string strHtml = sr.ReadToEnd();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                {
+                    string strHtml = sr.ReadToEnd();
 
-                return strHtml;
+                    return strHtml;
+                }
             });
         }
 
@@ -150,8 +154,9 @@ namespace MelleVex.Share.Services
             int count = spt1.Length < spt2.Length ? spt1.Length : spt2.Length;
             for (int i = 0; i < count; i++)
             {
-                int iValue1 = Convert.ToInt32(spt1[i]);
-                int iValue2 = Convert.ToInt32(spt2[i]);
+                // An empty or non-numeric part counts as 0.
+                int.TryParse(spt1[i], out int iValue1);
+                int.TryParse(spt2[i], out int iValue2);
                 if (iValue1 > iValue2)
                 {
                     return true;
