@@ -738,8 +738,8 @@ namespace melleVex.UpTemp.ViewModels
                             {
                                 SensorValues[count++].Value = temp[i];
                                 // SensorValues shows the reading in the current unit.
-                                // DataCollection always stores Celsius, and the F and K series are
-                                // derived from it later.
+                                // DataCollection stores Celsius for the drawn channels, and the F
+                                // and K series are derived from it later.
                                 temp[i] = ConvertCurrentTemperatureToCelsius(temp[i]);
                             }
                             _model.DataCollection[i].Item2.Add(
@@ -784,6 +784,8 @@ namespace melleVex.UpTemp.ViewModels
                                 }
                             }
 
+                            // Every channel gets an entry, as in the live branch, because
+                            // GroupTask_Task takes the count from channel 0.
                             for (byte i = 0; i < channelCount; i++)
                             {
                                 _model.DataCollection[i].Item2.Add(
