@@ -5,7 +5,7 @@ namespace Thorlabs.HexLib_32.Example
 {
     /// <summary>
     /// Example: reads a byte range from an Intel HEX file and, for a 64 byte range, the version
-    /// info it holds. Usage: HexLibExample file.hex startAddress length [signature]
+    /// info it holds. Usage: Thorlabs.HexLib_32.Example file.hex startAddress length [signature]
     /// </summary>
     class Program
     {
