@@ -150,12 +150,12 @@ namespace MelleVex.Share
         /// </summary>
         internal static bool IsDescendant(DependencyObject reference, DependencyObject node)
         {
-            bool flag = false;
+            bool isDescendant = false;
             while (node != null)
             {
                 if (object.ReferenceEquals(node, reference))
                 {
-                    flag = true;
+                    isDescendant = true;
                     break;
                 }
 
@@ -171,7 +171,7 @@ namespace MelleVex.Share
                 }
             }
 
-            return flag;
+            return isDescendant;
         }
 
         /// <summary>

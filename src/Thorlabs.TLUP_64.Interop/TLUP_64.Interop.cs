@@ -784,12 +784,11 @@ namespace Thorlabs.TLUP_64.Interop
 		/// <summary>
 		/// Use this function to set the maximum TLUP TEC voltage limit value in Volt. 
 		/// </summary>
-		/// <param name="TEC_Current_Limit">TEC Voltage limit in Volt</param>
+		/// <param name="TEC_Voltage_Limit">TEC Voltage limit in Volt</param>
 		/// <returns>Returns the unaltered call to the corresponding TLUP_setTecVoltLimit driver function.</returns>
-		public Int32 SetTecVoltLimit(Double TEC_Current_Limit)
+		public Int32 SetTecVoltLimit(Double TEC_Voltage_Limit)
         {
-			// The value goes to setTecVoltLimit, so it is the voltage limit in volts.
-			Int32 returnValue = NativeMethods.setTecVoltLimit(handle, TEC_Current_Limit);
+			Int32 returnValue = NativeMethods.setTecVoltLimit(handle, TEC_Voltage_Limit);
 			NativeMethods.TestForError(handle, returnValue);
 			return returnValue;
 		}
@@ -798,12 +797,11 @@ namespace Thorlabs.TLUP_64.Interop
 		/// Use this function to read the current set point value for the TLUP TEC maximum voltage limit value in Volt. 
 		/// </summary>
 		/// <param name="Attribute">(TLUP_ATTR_SETTING_ACTUAL)</param>
-		/// <param name="TEC_Current_Limit">Returns the TEC Voltage limit in Volt</param>
+		/// <param name="TEC_Voltage_Limit">Returns the TEC Voltage limit in Volt</param>
 		/// <returns>Returns the unaltered call to the corresponding TLUP_getTecVoltLimit driver function.</returns>
-		public Int32 GetTecVoltLimit(TLUP_ATTR Attribute, out Double TEC_Current_Limit)
+		public Int32 GetTecVoltLimit(TLUP_ATTR Attribute, out Double TEC_Voltage_Limit)
         {
-			// Filled by getTecVoltLimit, so the value is the voltage limit in volts.
-			Int32 returnValue = NativeMethods.getTecVoltLimit(handle, (Int16) Attribute, out TEC_Current_Limit);
+			Int32 returnValue = NativeMethods.getTecVoltLimit(handle, (Int16) Attribute, out TEC_Voltage_Limit);
 			NativeMethods.TestForError(handle, returnValue);
 			return returnValue;
 		}

@@ -239,7 +239,6 @@ namespace melleVex.UpTemp.ViewModels
                 TextBlock value = new TextBlock()
                 { Text = _offsets[i].ToString("F3") + " " + unitStr, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
                 value.SetValue(Grid.RowProperty, count);
-                value.SetValue(Grid.RowProperty, count);
                 value.SetValue(Grid.ColumnProperty, 1);
                 grid.Children.Add(name);
                 grid.Children.Add(value);
@@ -526,8 +525,7 @@ namespace melleVex.UpTemp.ViewModels
 
         private void Model_PlatformSequenceEvent(object sender, DeviceStatusChangedEventArgs args)
         {
-            Status status = args.DeviceStatus;
-            switch (status)
+            switch (args.DeviceStatus)
             {
                 case Status.DevicePlugIn:
                     _isDeviceWorking = true;
@@ -1814,39 +1812,39 @@ namespace melleVex.UpTemp.ViewModels
                         _visibleRange = new DateRange(timeStamp, timeStamp.AddSeconds(interval.TotalSeconds * (ColumnCount - 1)));
                         OnPropertyChanged(nameof(VisibleRange));
 
-                        double[] continousLine = new double[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
-                        List<double>[] seriesC1 = new List<double>[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
+                        double[] columnValues = new double[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
+                        List<double>[] celsiusBatches = new List<double>[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
                         for (int i = 0; i < Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength; i++)
                         {
-                            seriesC1[i] = new List<double>();
+                            celsiusBatches[i] = new List<double>();
                         }
 
-                        List<double>[] seriesF1 = new List<double>[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
+                        List<double>[] fahrenheitBatches = new List<double>[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
                         for (int i = 0; i < Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength; i++)
                         {
-                            seriesF1[i] = new List<double>();
+                            fahrenheitBatches[i] = new List<double>();
                         }
 
-                        List<double>[] seriesK1 = new List<double>[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
+                        List<double>[] kelvinBatches = new List<double>[Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength];
                         for (int i = 0; i < Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength; i++)
                         {
-                            seriesK1[i] = new List<double>();
+                            kelvinBatches[i] = new List<double>();
                         }
 
-                        List<DateTime> times1 = new List<DateTime>();
+                        List<DateTime> batchTimes = new List<DateTime>();
                         for (int index = 1; index <= ColumnCount; index++)
                         {
                             _lodingDataCancellationTokenSource.Token.ThrowIfCancellationRequested();
 
-                            _model.GetValuesOfSelectedDataSetByColumnId(index, continousLine);
+                            _model.GetValuesOfSelectedDataSetByColumnId(index, columnValues);
 
-                            times1.Add(timeStamp);
+                            batchTimes.Add(timeStamp);
 
                             for (int j = 0; j < Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength; j++)
                             {
                                 _lodingDataCancellationTokenSource.Token.ThrowIfCancellationRequested();
 
-                                if (!double.IsNaN(continousLine[j]))
+                                if (!double.IsNaN(columnValues[j]))
                                 {
                                     // The device marks a missing reading as -999 in the unit it is
                                     // set to. In Fahrenheit that is -999 × 1.8 + 32 = -1766.2, and
@@ -1854,39 +1852,39 @@ namespace melleVex.UpTemp.ViewModels
                                     // becomes NaN in all three series, so the chart shows a gap
                                     // rather than a spike.
                                     if ((temperatureUnitService.CurrentUnit == DegreeUnit.Celsius
-                                        && continousLine[j] == -999) ||
+                                        && columnValues[j] == -999) ||
                                         ((temperatureUnitService.CurrentUnit == DegreeUnit.Fahrenheit
-                                        && continousLine[j] == -1766.2) || (temperatureUnitService.CurrentUnit == DegreeUnit.Kelvin
-                                        && continousLine[j] == -725.85)))
+                                        && columnValues[j] == -1766.2) || (temperatureUnitService.CurrentUnit == DegreeUnit.Kelvin
+                                        && columnValues[j] == -725.85)))
                                     {
-                                        seriesC1[j].Add(double.NaN);
-                                        seriesF1[j].Add(double.NaN);
-                                        seriesK1[j].Add(double.NaN);
+                                        celsiusBatches[j].Add(double.NaN);
+                                        fahrenheitBatches[j].Add(double.NaN);
+                                        kelvinBatches[j].Add(double.NaN);
                                     }
                                     else
                                     {
                                         switch (temperatureUnitService.CurrentUnit)
                                         {
                                             case DegreeUnit.Celsius:
-                                                seriesC1[j].Add(Math.Round(continousLine[j], 3));
-                                                seriesF1[j].Add(Math.Round(TemperatureUnitService
-                                                    .GetFahrenheitFromCelsius(continousLine[j]), 3));
-                                                seriesK1[j].Add(Math.Round(TemperatureUnitService
-                                                    .GetKelvinFromCelsius(continousLine[j]), 3));
+                                                celsiusBatches[j].Add(Math.Round(columnValues[j], 3));
+                                                fahrenheitBatches[j].Add(Math.Round(TemperatureUnitService
+                                                    .GetFahrenheitFromCelsius(columnValues[j]), 3));
+                                                kelvinBatches[j].Add(Math.Round(TemperatureUnitService
+                                                    .GetKelvinFromCelsius(columnValues[j]), 3));
                                                 break;
                                             case DegreeUnit.Fahrenheit:
-                                                seriesC1[j].Add(Math.Round(TemperatureUnitService
-                                                    .GetCelsiusFromFahrenheit(continousLine[j]), 3));
-                                                seriesF1[j].Add(Math.Round(continousLine[j], 3));
-                                                seriesK1[j].Add(Math.Round(TemperatureUnitService
-                                                    .GetKelvinFromFahrenheit(continousLine[j]), 3));
+                                                celsiusBatches[j].Add(Math.Round(TemperatureUnitService
+                                                    .GetCelsiusFromFahrenheit(columnValues[j]), 3));
+                                                fahrenheitBatches[j].Add(Math.Round(columnValues[j], 3));
+                                                kelvinBatches[j].Add(Math.Round(TemperatureUnitService
+                                                    .GetKelvinFromFahrenheit(columnValues[j]), 3));
                                                 break;
                                             case DegreeUnit.Kelvin:
-                                                seriesC1[j].Add(Math.Round(TemperatureUnitService.
-                                                    GetCelsiusFromKelvin(continousLine[j]), 3));
-                                                seriesF1[j].Add(Math.Round(TemperatureUnitService
-                                                    .GetFahrenheitFromKelvin(continousLine[j]), 3));
-                                                seriesK1[j].Add(Math.Round(continousLine[j], 3));
+                                                celsiusBatches[j].Add(Math.Round(TemperatureUnitService.
+                                                    GetCelsiusFromKelvin(columnValues[j]), 3));
+                                                fahrenheitBatches[j].Add(Math.Round(TemperatureUnitService
+                                                    .GetFahrenheitFromKelvin(columnValues[j]), 3));
+                                                kelvinBatches[j].Add(Math.Round(columnValues[j], 3));
                                                 break;
                                             default:
                                                 break;
@@ -1894,25 +1892,25 @@ namespace melleVex.UpTemp.ViewModels
                                     }
 
                                     // Points are pushed to the chart in batches of 100 rather than
-                                    // one by one. times1 is cleared at the same 100-column
+                                    // one by one. batchTimes is cleared at the same 100-column
                                     // boundary, so a batch's times and values line up for each
                                     // channel.
-                                    if (seriesC1[j].Count == 100)
+                                    if (celsiusBatches[j].Count == 100)
                                     {
-                                        _dataSeries[j].Append(times1, seriesC1[j]);
-                                        _dataSeriesF[j].Append(times1, seriesF1[j]);
-                                        _dataSeriesK[j].Append(times1, seriesK1[j]);
+                                        _dataSeries[j].Append(batchTimes, celsiusBatches[j]);
+                                        _dataSeriesF[j].Append(batchTimes, fahrenheitBatches[j]);
+                                        _dataSeriesK[j].Append(batchTimes, kelvinBatches[j]);
 
-                                        seriesC1[j].Clear();
-                                        seriesF1[j].Clear();
-                                        seriesK1[j].Clear();
+                                        celsiusBatches[j].Clear();
+                                        fahrenheitBatches[j].Clear();
+                                        kelvinBatches[j].Clear();
                                     }
                                 }
                             }
 
-                            if (times1.Count == 100)
+                            if (batchTimes.Count == 100)
                             {
-                                times1.Clear();
+                                batchTimes.Clear();
                             }
 
                             timeStamp += interval;
@@ -1921,15 +1919,15 @@ namespace melleVex.UpTemp.ViewModels
                         // Flushes the last partial batch, which holds fewer than 100 columns.
                         for (int j = 0; j < Thorlabs.TLUP_32.Interop.TLUP.MaxChannelListLength; j++)
                         {
-                            if (seriesC1[j].Count != 0)
+                            if (celsiusBatches[j].Count != 0)
                             {
-                                _dataSeries[j].Append(times1, seriesC1[j]);
-                                _dataSeriesF[j].Append(times1, seriesF1[j]);
-                                _dataSeriesK[j].Append(times1, seriesK1[j]);
+                                _dataSeries[j].Append(batchTimes, celsiusBatches[j]);
+                                _dataSeriesF[j].Append(batchTimes, fahrenheitBatches[j]);
+                                _dataSeriesK[j].Append(batchTimes, kelvinBatches[j]);
 
-                                seriesC1[j].Clear();
-                                seriesF1[j].Clear();
-                                seriesK1[j].Clear();
+                                celsiusBatches[j].Clear();
+                                fahrenheitBatches[j].Clear();
+                                kelvinBatches[j].Clear();
                             }
                         }
                     }

@@ -1217,22 +1217,22 @@ namespace melleVex.upTEC.ViewModels
                 // Timer_Elapsed and StopTask always add to all three together.
                 for (int i = _indexOfDataInChart; i < count; i++)
                 {
-                    DateTime ndt = _upTEC.DataCollection[1].Item2[i].Item1;
-                    double ndd_0 = _upTEC.DataCollection[1].Item2[i].Item2;
-                    double ndd_1 = _upTEC.DataCollection[0].Item2[i].Item2;
+                    DateTime time = _upTEC.DataCollection[1].Item2[i].Item1;
+                    double temperature = _upTEC.DataCollection[1].Item2[i].Item2;
+                    double deviation = _upTEC.DataCollection[0].Item2[i].Item2;
 
                     //Append分派数据到dataseries
-                    _temperatureDataSeries.Append(ndt, ndd_0);
-                    _temperatureDataSeriesF.Append(ndt, TemperatureUnitService.GetFahrenheitFromCelsius(ndd_0));
-                    _temperatureDataSeriesK.Append(ndt, TemperatureUnitService.GetKelvinFromCelsius(ndd_0));
+                    _temperatureDataSeries.Append(time, temperature);
+                    _temperatureDataSeriesF.Append(time, TemperatureUnitService.GetFahrenheitFromCelsius(temperature));
+                    _temperatureDataSeriesK.Append(time, TemperatureUnitService.GetKelvinFromCelsius(temperature));
 
-                    _temperatureDeviationDataSeries.Append(ndt, ndd_1);
-                    _temperatureDeviationDataSeriesF.Append(ndt, TemperatureUnitService.GetFahrenheitFromCelsius(ndd_1));
-                    _temperatureDeviationDataSeriesK.Append(ndt, TemperatureUnitService.GetKelvinFromCelsius(ndd_1));
+                    _temperatureDeviationDataSeries.Append(time, deviation);
+                    _temperatureDeviationDataSeriesF.Append(time, TemperatureUnitService.GetFahrenheitFromCelsius(deviation));
+                    _temperatureDeviationDataSeriesK.Append(time, TemperatureUnitService.GetKelvinFromCelsius(deviation));
 
-                    _currentDataSeries.Append(ndt, _upTEC.DataCollection[2].Item2[i].Item2);
+                    _currentDataSeries.Append(time, _upTEC.DataCollection[2].Item2[i].Item2);
 
-                    _rangeMax = ndt;
+                    _rangeMax = time;
                 }
 
                 //index值对应的是添加过的数据个数

@@ -35,8 +35,8 @@ namespace MelleVex.Shell.Util
         {
             viewModel = new ReconnectionWindowViewModel();
             viewModel.ReconnectionOverEvent += DialogViewModel_ReconnectionOverEvent;
-            var eventep = ServiceLocator.Current.GetInstance<IEventAggregator>();
-            eventep.GetEvent<DeviceDisconnectedEvent>().Subscribe(OnDeviceDisconnected);
+            var eventAggregator = ServiceLocator.Current.GetInstance<IEventAggregator>();
+            eventAggregator.GetEvent<DeviceDisconnectedEvent>().Subscribe(OnDeviceDisconnected);
         }
 
         private void DialogViewModel_ReconnectionOverEvent(object sender, EventArgs e)

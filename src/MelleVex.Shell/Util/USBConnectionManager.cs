@@ -44,7 +44,7 @@ namespace MelleVex.Shell.Util
         /// char.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public class DevBroadcastDeviceinterface_1
+        public class DevBroadcastDeviceinterfaceFilter
         {
             public int Size;
             public int DeviceType;
@@ -147,7 +147,7 @@ namespace MelleVex.Shell.Util
 
             try
             {
-                DevBroadcastDeviceinterface_1 data = new DevBroadcastDeviceinterface_1();
+                DevBroadcastDeviceinterfaceFilter data = new DevBroadcastDeviceinterfaceFilter();
                 data.DeviceType = DeviceInterfaceID;
                 data.ClassGuid = deviceInterfaceGUID;
                 data.Size = Marshal.SizeOf(data);

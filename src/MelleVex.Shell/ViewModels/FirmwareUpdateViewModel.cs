@@ -78,9 +78,9 @@ namespace MelleVex.Shell.ViewModels
         private string GetDFUVersion()
         {
             if (_sufix == null)
-                return _localizationService.GetLocalizationString(ShellLocalizationKey.FirmwareDescription); ;
-            var tfDesc = DFU_DeviceFoundEventArgs.VersionInfoBCDToString(_sufix.DeviceID);
-            return string.Format(_localizationService.GetLocalizationString(ShellLocalizationKey.FirmwareDescription) + "{0}", tfDesc);
+                return _localizationService.GetLocalizationString(ShellLocalizationKey.FirmwareDescription);
+            var version = DFU_DeviceFoundEventArgs.VersionInfoBCDToString(_sufix.DeviceID);
+            return string.Format(_localizationService.GetLocalizationString(ShellLocalizationKey.FirmwareDescription) + "{0}", version);
         }
         public IFirmware SelectedFirmware
         {

@@ -82,7 +82,7 @@ namespace MelleVex.Shell.ViewModels {
 
             DeviceDetail deviceInfo = _services.GetDeviceInfo(serialNumber);
             if (deviceInfo == null) return;
-            IPluginController plugin = deviceInfo.Plugin.GetControler() as IPluginController;
+            IPluginController plugin = deviceInfo.Plugin.GetControler();
             ReconnectionDevice reconnectionDevice = new ReconnectionDevice(deviceInfo.SerialNumber, deviceInfo.FriendlyName,
                 deviceInfo.Product, plugin, deviceInfo.Port);
             // With no loop running, the device goes straight into the list. Otherwise it is queued
@@ -102,10 +102,10 @@ namespace MelleVex.Shell.ViewModels {
         /// </summary>
         private void ReconnectionProcess() {
             try {
-                List<ReconnectionDevice> closedDevices = new List<ReconnectionDevice>();
-                List<ReconnectionDevice> reconnected = new List<ReconnectionDevice>();
+                List<ReconnectionDevice> reconnectedDevices = new List<ReconnectionDevice>();
+                List<ReconnectionDevice> canceledDevices = new List<ReconnectionDevice>();
                 while (ReconnectionDevices.Count != 0) {
-                    closedDevices.Clear();
+                    reconnectedDevices.Clear();
                     // The one-second pause also comes before the first attempt.
                     Thread.Sleep(1000);
 
@@ -121,7 +121,7 @@ namespace MelleVex.Shell.ViewModels {
                         if (device.IsManuallyCanceled) {
                             // Collected here and removed after the foreach, because removing
                             // inside it would break the enumeration.
-                            reconnected.Add(device);
+                            canceledDevices.Add(device);
                         } else {
                             bool isReconnected = false;
                             _dispatcher.Invoke(() => {
@@ -130,21 +130,21 @@ namespace MelleVex.Shell.ViewModels {
                                 isReconnected = device.Reconnect();
                             });
                             if (isReconnected) {
-                                closedDevices.Add(device);
+                                reconnectedDevices.Add(device);
                             }
                             _reconnectionTaskCancellationTokenSource.Token.ThrowIfCancellationRequested();
                         }
                     }
-                    foreach (var device in reconnected) {
+                    foreach (var device in canceledDevices) {
                         _dispatcher.Invoke(() => ReconnectionDevices.Remove(device));
                         _eventAggregator.GetEvent<DeviceCloseEvent>().Publish(device.SerialNumber);
                     }
-                    foreach (var device in closedDevices) {
+                    foreach (var device in reconnectedDevices) {
                         _dispatcher.Invoke(() => ReconnectionDevices.Remove(device));
                         _reconnectionTaskCancellationTokenSource.Token.ThrowIfCancellationRequested();
                     }
-                    closedDevices.Clear();
-                    reconnected.Clear();
+                    reconnectedDevices.Clear();
+                    canceledDevices.Clear();
 
                     _dispatcher.Invoke(() => {
                         ReconnectionDevice di;

@@ -79,11 +79,11 @@ namespace MelleVex.Shell.ViewModels {
         private void Di_PropertyChanged(object sender, PropertyChangedEventArgs e) {
             // Counts the checked devices. For example, 0 of 3 gives false, 3 of 3 gives true and 2
             // of 3 gives null. An empty list gives false.
-            int t = 0;
-            foreach (DeviceDetail di in _tempDeviceInfos.Where(di => di.IsConnected)) t++;
-            if (t == 0)
+            int checkedCount = 0;
+            foreach (DeviceDetail di in _tempDeviceInfos.Where(di => di.IsConnected)) checkedCount++;
+            if (checkedCount == 0)
                 IsAllSelected = false;
-            else if (t == _tempDeviceInfos.Count)
+            else if (checkedCount == _tempDeviceInfos.Count)
                 IsAllSelected = true;
             else
                 IsAllSelected = null;
@@ -92,8 +92,8 @@ namespace MelleVex.Shell.ViewModels {
             int len = _tempDeviceInfos.Count;
             List<string> connectFailedHints = new List<string>();
             DeviceDetail deviceDetail = null;
-            // t counts successful new connections, and deviceDetail holds the last one.
-            int t = 0;
+            // connectedCount counts successful new connections, and deviceDetail holds the last one.
+            int connectedCount = 0;
             for (int i = 0; i < len; i++) {
                 if (_tempDeviceInfos[i].IsConnected != _actualDeviceInfos[i].IsConnected) {
                     if (_tempDeviceInfos[i].IsConnected) {
@@ -102,7 +102,7 @@ namespace MelleVex.Shell.ViewModels {
                             string name = string.IsNullOrEmpty(_tempDeviceInfos[i].FriendlyName)?_tempDeviceInfos[i].SerialNumber:_tempDeviceInfos[i].FriendlyName;
                             connectFailedHints.Add(string.Format(_localizationService.GetLocalizationString(ShellLocalizationKey.ConnectFailed),name));
                         } else {
-                            t++;
+                            connectedCount++;
                             deviceDetail = _actualDeviceInfos[i];
                         }
                     } else {
@@ -125,7 +125,7 @@ namespace MelleVex.Shell.ViewModels {
             }
             // When exactly one device was newly connected, it becomes the only selected device.
             // With two or more, the selection is left as it is.
-            if(t == 1) {
+            if(connectedCount == 1) {
                 foreach (DeviceDetail di in _actualDeviceInfos) {
                     di.IsSelected = false;
                 }
