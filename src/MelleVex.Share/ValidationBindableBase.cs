@@ -43,8 +43,7 @@ namespace MelleVex.Share {
 
             // An unchanged value returns early, so validation does not run again and stored errors
             // stay as they are.
-            var same = Equals(storage, value); 
-            if (same) return false;
+            if (Equals(storage, value)) return false;
 
             storage = value;
             if (method != null) { // 先設置屬性值，在觸發屬性的驗證方法

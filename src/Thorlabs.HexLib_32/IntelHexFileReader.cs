@@ -278,7 +278,7 @@ namespace Thorlabs.HexLib_32
                     case ParseState.HEX_UNDEF:
                         // Every record must start with a colon; anything else on the line is
                         // rejected.
-                        if (c != Convert.ToChar(':'))
+                        if (c != ':')
                             throw new HEX_ReaderException(HEX_ReaderException.Code.INV_REC_START, line);
                         parseState = ParseState.HEX_LEN;
                         break;

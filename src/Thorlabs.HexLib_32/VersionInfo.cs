@@ -163,9 +163,9 @@ namespace Thorlabs.HexLib_32
         public void Validate(string signature)
         {
             // Only the first three label bytes are checked; the fourth byte may hold anything.
-            if ((Label[0] != Convert.ToByte('T'))
-                || (Label[1] != Convert.ToByte('L'))
-                || (Label[2] != Convert.ToByte('M')))
+            if ((Label[0] != 'T')
+                || (Label[1] != 'L')
+                || (Label[2] != 'M'))
             {
                 throw new VersionInfoException(VersionInfoException.Code.LABEL_MISSMATCH);
             }

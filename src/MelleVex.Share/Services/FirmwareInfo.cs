@@ -52,7 +52,7 @@ namespace MelleVex.Share.Services
                     }
                     
                     await client.DownloadFileTaskAsync(_downloadLink, tempName);                    
-                    using (ZipArchive archive = ZipFile.OpenRead(fileName + ".zip"))
+                    using (ZipArchive archive = ZipFile.OpenRead(tempName))
                     {
                         foreach (ZipArchiveEntry entry in archive.Entries.Where(en => en.FullName.EndsWith(".dfu")))
                         {

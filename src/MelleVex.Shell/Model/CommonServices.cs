@@ -44,9 +44,6 @@ namespace MelleVex.Shell.Model
         {
             try
             {
-
-                AppSettingsReader reader = new AppSettingsReader();
-
                 // On first run the setting is empty, so an empty dictionary is written first; this
                 // gives DeserializeFriendlyNames valid XML to read.
                 if (string.IsNullOrEmpty(Properties.Settings.Default.FirendlyName))
@@ -237,7 +234,7 @@ namespace MelleVex.Shell.Model
                 throw new ArgumentException($"{serialNumber} is not a available device serial number");
             }
             deviceDtail.IsConnected = false;
-            var pluginController = deviceDtail.Plugin.GetControler() as IPluginController;
+            var pluginController = deviceDtail.Plugin.GetControler();
             pluginController.Close();
             this._deviceDetails.Remove(deviceDtail);
             ReconnectionManager.GetInstaince().ManualCancel(serialNumber);

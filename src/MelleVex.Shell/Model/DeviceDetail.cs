@@ -93,7 +93,7 @@ namespace MelleVex.Shell.Model
 
         public IDeviceData GetDeviceData()
         {
-            return (Plugin as IPlugin).GetDeviceData();
+            return Plugin.GetDeviceData();
         }
     }
 }

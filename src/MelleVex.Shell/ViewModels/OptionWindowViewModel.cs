@@ -89,7 +89,7 @@ namespace MelleVex.Shell.ViewModels
             _selectedUnitStr = _selectedUnit.GetSymbol();
             _currentLanguage = _localizationManager.CurrentLanguage;
             // The version of this program's own assembly, melleVex.exe.
-            CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(); ;
+            CurrentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
     }
 }

@@ -112,10 +112,10 @@ namespace melleVex.UpTemp.ViewModels
         /// </summary>
         public void Init()
         {
-            var flags = new byte[8];
+            var flags = new byte[Constants.MaxChannelCount];
             _model.GetChannelAvailable(flags);
             var offsets = _model.GetOffsets();
-            for (ushort channel = 1; channel <= 8; channel++)
+            for (ushort channel = 1; channel <= Constants.MaxChannelCount; channel++)
             {
                 var thermistor = _model.GetThermistorParameters(channel, out var range);
                 _model.GetRtdConfiguration(channel, out var rtdType, out var rtdCurve);
